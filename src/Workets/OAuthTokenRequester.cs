@@ -1,6 +1,7 @@
 using Dynamics365Cmdlet.Interfaces;
 using Newtonsoft.Json;
 using RestSharp;
+using System;
 
 namespace Dynamics365Cmdlet.Workets
 {
@@ -13,7 +14,9 @@ namespace Dynamics365Cmdlet.Workets
         /// </summary>
         public string RequestBerarerToken(string tenantID, string clientID, string clientSecret, string resource)
         {
-            var client = new RestClient($"https://login.microsoftonline.com/{tenantID}/oauth2/token");
+            // DYNAMICS365_LOGIN_BASE_ADDRESS, when set, stands in place of the identity platform's host.
+            var loginBaseAddress = Environment.GetEnvironmentVariable("DYNAMICS365_LOGIN_BASE_ADDRESS") ?? "https://login.microsoftonline.com";
+            var client = new RestClient($"{loginBaseAddress}/{tenantID}/oauth2/token");
             var request = new RestRequest();
             request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
             request.AddParameter("grant_type", "client_credentials");
