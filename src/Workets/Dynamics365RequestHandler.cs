@@ -58,6 +58,7 @@ namespace Dynamics365Cmdlet.Workets
             }
 
             var result = client.Execute(request);
+            client.Dispose();
             response.StatusCode = (int)result.StatusCode;
 
             // Only 200 and 204 count as success, and 204 leaves Content null. Every other status,

@@ -30,6 +30,7 @@ namespace Dynamics365Cmdlet.Workets
             request.AddHeader("Content-Type", "application/json");
 
             var result = client.Execute(request);
+            client.Dispose();
             response.StatusCode = (int)result.StatusCode;
 
             // This matches the mapping in Dynamics365RequestHandler: only 200 and 204 succeed, 204

@@ -26,10 +26,12 @@ namespace Dynamics365Cmdlet.Workets
             request.Method = Method.Post;
 
            var rawResult = client.Execute(request);
+            client.Dispose();
 
-            var result = JsonConvert.DeserializeObject<TokenResponse>(rawResult.Content);
+            // No answer or an empty body gives a null token, which the cmdlet rejects as blank.
+            var result = JsonConvert.DeserializeObject<TokenResponse>(rawResult.Content ?? string.Empty);
 
-            return result.access_token;
+            return result?.access_token;
         }
 
         /// <summary>

@@ -60,5 +60,19 @@ namespace Dynamics365Cmdlet.Tests
 
             Assert.Equal("Unable to get bearer token - result returned as empty", error.Message);
         }
+
+        [Fact]
+        public void EmptyOrMissingTokenAnswerEndsWithBlankTokenError()
+        {
+            _listener.StatusCode = 500;
+
+            var emptyBody = Assert.ThrowsAny<RuntimeException>(() => CmdletHost.Invoke("Get-Dynamics365BearerToken", TokenParameters()));
+
+            _listener.Dispose();
+            var noAnswer = Assert.ThrowsAny<RuntimeException>(() => CmdletHost.Invoke("Get-Dynamics365BearerToken", TokenParameters()));
+
+            Assert.Equal("Unable to get bearer token - result returned as empty", emptyBody.Message);
+            Assert.Equal("Unable to get bearer token - result returned as empty", noAnswer.Message);
+        }
     }
 }
