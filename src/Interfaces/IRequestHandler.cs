@@ -8,6 +8,6 @@ namespace Dynamics365Cmdlet.Interfaces
     /// </summary>
     public interface IRequestHandler
     {
-        APIResponse SendRequest(Method method, string edpointAddress, string jsonPayload);
+        APIResponse SendRequest(Method method, string edpointSuffix, string jsonPayload);
     }
 }
